@@ -108,9 +108,9 @@ internal static class Setup {
   // Our files are replaced from inside the folder being deleted/updated; a running
   // copy of node.exe holds locks that would break it.
   static void StopRunning() {
-    // The trailing backslash keeps a sibling folder like "FocusCoach2" from matching, so only node
+    // The trailing separator keeps a sibling folder like "FocusCoach2" from matching, so only node
     // processes started from this install are killed.
-    string mark = Path.GetFullPath(Dir).TrimEnd('\\') + "\\";
+    string mark = Path.GetFullPath(Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     foreach (Process p in Process.GetProcessesByName("node")) {
       try {
         // Reading MainModule can throw for some processes; the catch skips those instead of
@@ -123,9 +123,9 @@ internal static class Setup {
   }
 
   static void Extract(string dir) {
-    // The trailing backslash makes the prefix test match only paths inside the folder, so a
+    // The trailing separator makes the prefix test match only paths inside the folder, so a
     // sibling such as "FocusCoach2\x" fails the check at 121.
-    string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+    string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     Directory.CreateDirectory(root);
     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip"))
     using (ZipArchive z = new ZipArchive(s, ZipArchiveMode.Read)) {
