@@ -36,7 +36,7 @@ public class SetupTests : IDisposable {
     string plainFile = Path.Combine(home, "plain");
     File.WriteAllText(plainFile, "");
     Process setup = Start(SetupExe, "/test", Path.Combine(plainFile, "sub"));
-    Click("OK");
+    Click(setup, "OK");
     Assert.Equal(1, Exit(setup));
   }
 
@@ -70,8 +70,8 @@ public class SetupTests : IDisposable {
     Process node = Node(dir);
 
     Process uninstall = Start(Path.Combine(dir, "uninstall.exe"), "/uninstall");
-    Click("OK");
-    Click("OK");
+    Click(uninstall, "OK");
+    Click(uninstall, "OK");
     Assert.Equal(0, Exit(uninstall));
     Assert.False(File.Exists(gsi));
     Assert.False(File.Exists(link));
@@ -87,8 +87,8 @@ public class SetupTests : IDisposable {
     File.WriteAllText(other, "");
     SetupJson("{\"cfgFile\": \"" + other + "\"}");
     Process uninstall = Start(SetupExe, "/uninstall");
-    Click("OK");
-    Click("OK");
+    Click(uninstall, "OK");
+    Click(uninstall, "OK");
     Assert.Equal(0, Exit(uninstall));
     Assert.True(File.Exists(other));
   }
@@ -96,14 +96,14 @@ public class SetupTests : IDisposable {
   [Fact]
   public void CancelOnTheFirstQuestionChangesNothing() {
     Process install = Start(SetupExe);
-    Click("Cancel");
+    Click(install, "Cancel");
     Assert.Equal(1, Exit(install));
     Assert.False(Directory.Exists(dir));
 
     Directory.CreateDirectory(dir);
     Process node = Node(dir);
     Process uninstall = Start(SetupExe, "/uninstall");
-    Click("Cancel");
+    Click(uninstall, "Cancel");
     Assert.Equal(1, Exit(uninstall));
     Assert.True(Directory.Exists(dir));
     Assert.False(node.HasExited);
@@ -112,8 +112,8 @@ public class SetupTests : IDisposable {
   // Under Mono the shortcut step cannot activate Windows Script Host: its error box ends the run.
   void Install() {
     Process setup = Start(SetupExe);
-    Click("OK");
-    Click("OK");
+    Click(setup, "OK");
+    Click(setup, "OK");
     Exit(setup);
   }
 
@@ -150,13 +150,13 @@ public class SetupTests : IDisposable {
   }
 
   // Clicks the shown button window of that name, then waits until it is gone.
-  static void Click(string button) {
+  static void Click(Process setup, string button) {
     string window = null;
-    for (int i = 0; i < 150 && window == null; i++) {
+    for (int i = 0; i < 300 && window == null && !setup.HasExited; i++) {
       if (i > 0) Thread.Sleep(200);
       window = Windows(button).FirstOrDefault();
     }
-    Assert.True(window != null, "No " + button + " button showed");
+    Assert.True(window != null, "No " + button + " button showed; Setup exited: " + setup.HasExited);
     Thread.Sleep(300);
     Process.Start("xdotool", "mousemove --window " + window + " 5 5 click 1").WaitForExit();
     for (int i = 0; i < 150 && Windows(button).Contains(window); i++) Thread.Sleep(200);
