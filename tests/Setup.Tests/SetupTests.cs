@@ -21,6 +21,7 @@ public class SetupTests : IDisposable {
 
   public void Dispose() {
     foreach (Process p in started) if (!p.HasExited) p.Kill();
+    try { Directory.Delete(home, true); } catch (IOException) {}
   }
 
   [Fact]
