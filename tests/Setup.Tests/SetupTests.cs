@@ -10,7 +10,7 @@ using Xunit;
 // Runs the built Setup.exe with mono under the X display, each run with its own HOME, and
 // answers its dialogs by clicking the button windows as a user would; one class, so one run at a time.
 public class SetupTests : IDisposable {
-  static readonly string SetupExe = Metadata("SetupExe");
+  static readonly string SetupExe = Metadata("SetupExe"), Stubs = Metadata("Stubs");
   readonly string home = Directory.CreateTempSubdirectory("setup-home").FullName;
   readonly string dir;
   readonly List<Process> started = new List<Process>();
@@ -139,7 +139,7 @@ public class SetupTests : IDisposable {
     psi.ArgumentList.Add(exe);
     foreach (string a in args) psi.ArgumentList.Add(a);
     psi.Environment["HOME"] = home;
-    psi.Environment["PATH"] = Metadata("Stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+    psi.Environment["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
     Process p = Process.Start(psi);
     started.Add(p);
     return p;
