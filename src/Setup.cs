@@ -43,7 +43,7 @@ internal static class Setup {
 
     string uninstaller = Path.Combine(Dir, "uninstall.exe");
     // The running setup copies itself as the uninstaller. Overwrite is allowed so a reinstall
-    // replaces it, and line 56 passes the /uninstall switch that Main checks.
+    // replaces it, and the UninstallString below passes the /uninstall switch that Main checks.
     File.Copy(Application.ExecutablePath, uninstaller, true);
     string start = Path.Combine(Dir, "START.bat");
     string icon = Path.Combine(Dir, "app.ico");
@@ -124,7 +124,7 @@ internal static class Setup {
 
   static void Extract(string dir) {
     // The trailing separator makes the prefix test match only paths inside the folder, so a
-    // sibling such as "FocusCoach2\x" fails the check at 121.
+    // sibling such as "FocusCoach2\x" fails the zip-slip check below.
     string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     Directory.CreateDirectory(root);
     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip"))
